@@ -53,9 +53,8 @@ namespace Zenbenia.Dotnet.Common.Helpers
                         _process = null;
                         return;
                     }
-                    // The API key travels as a plain command-line argument after the script path;
-                    // paths containing spaces are not quoted.
-                    _process.StartInfo.Arguments = $"{scriptLocation} {_configurationHelper.GetApiKey()}";
+                    // The API key travels as a plain command-line argument after the script path.
+                    _process.StartInfo.Arguments = $"\"{Path.GetFullPath(scriptLocation)}\" {_configurationHelper.GetApiKey()}";
                     _logger.LogInformation($"DS004: Running node: {_process.StartInfo.FileName} with script: {scriptLocation} and api key present: {!string.IsNullOrEmpty(_configurationHelper.GetApiKey())}");
                     // The queue is created before the process starts; until then it drops events
                     // because HasExited throws and the error is logged.
@@ -114,8 +113,7 @@ namespace Zenbenia.Dotnet.Common.Helpers
         {
             if (_process != null)
             {
-                // Runs Node from the host executable's directory, so relative script paths in the
-                // arguments resolve from there.
+                // Runs Node from the host executable's directory.
                 _process.StartInfo.WorkingDirectory = Path.GetDirectoryName(Process.GetCurrentProcess().MainModule?.FileName);
                 _process.StartInfo.UseShellExecute = false;
                 // Standard input must be redirected for the queue to write events; output and

@@ -26,13 +26,18 @@ namespace Zenbenia.Dotnet.Plug.Delegates
         }
         public bool IsTestMode { get; set; }
 
-        public HttpEvent LastHttpEvent { get; private set; }
+        public HttpEvent LastHttpEvent => _lastHttpEvent;
 
         private static object _loggerLock = new object();
         public static ILogger<HttpEvent> Logger
         {
             set => _logger = value;
             get => _logger;
+        }
+
+        public static IFileHelper FileHelperOverride
+        {
+            set => _fileHelperOverride = value;
         }
 
         private static object _processLock = new object();
@@ -101,7 +106,7 @@ namespace Zenbenia.Dotnet.Plug.Delegates
                 }
                 else
                 {
-                    _processHelper.StartNode();
+                    _processHelper.StartNode(IsTestMode);
                     // A start that leaves no process skips this call only; the next call tries
                     // again.
                     if (_processHelper.GetProcess() == null) return false;
