@@ -29,8 +29,8 @@ namespace Zenbenia.Dotnet.Common.Helpers
             {
                 ContractResolver = new CamelCasePropertyNamesContractResolver()
             };
-            // A background thread so it never keeps the host process alive; the loop never ends
-            // because nothing completes the collection.
+            // A background thread so it never keeps the host process alive; the loop ends only
+            // once CompleteAdding is called and the collection drains.
             _thread = new Thread(onStart) {IsBackground = true};
             _thread.Start();
         }
@@ -40,6 +40,11 @@ namespace Zenbenia.Dotnet.Common.Helpers
             // Never blocks, since the collection is unbounded; events pile up if the consumer
             // falls behind.
             _jobs.Add(job);
+        }
+
+        public void CompleteAdding()
+        {
+            _jobs.CompleteAdding();
         }
 
         private void onStart()

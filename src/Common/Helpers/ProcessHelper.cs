@@ -41,7 +41,7 @@ namespace Zenbenia.Dotnet.Common.Helpers
 
                 try
                 {
-                    // Each call replaces the previous process and queue without stopping them.
+                    // Each call replaces the previous process without stopping it.
                     _process = new Process();
                     _process.StartInfo.FileName = _configurationHelper.GetNodeLocation();
                     string scriptLocation = _configurationHelper.DetermineScriptLocation();
@@ -58,6 +58,8 @@ namespace Zenbenia.Dotnet.Common.Helpers
                     _logger.LogInformation($"DS004: Running node: {_process.StartInfo.FileName} with script: {scriptLocation} and api key present: {!string.IsNullOrEmpty(_configurationHelper.GetApiKey())}");
                     // The queue is created before the process starts; until then it drops events
                     // because HasExited throws and the error is logged.
+                    // The queue being replaced is completed, so its consumer thread ends once it drains.
+                    _blockingCollectionQueue?.CompleteAdding();
                     _blockingCollectionQueue = new BlockingCollectionQueue(_process, _logger);
                     // Test mode builds everything except the actual launch.
                     if (isTestMode) 
@@ -122,6 +124,7 @@ namespace Zenbenia.Dotnet.Common.Helpers
                 _process.StartInfo.RedirectStandardOutput = true;
                 _process.StartInfo.RedirectStandardError = true;
                 _process.ErrorDataReceived += _process_ErrorDataReceived;
+                _process.EnableRaisingEvents = true;
                 _process.Exited += _process_Exited;
                 _process.OutputDataReceived += _process_OutputDataReceived;
                 _process.StartInfo.CreateNoWindow = true;

@@ -144,6 +144,8 @@ namespace Zenbenia.Dotnet.Plug.Delegates
             {
                 lock (_processLock)
                 {
+                    // Another call may have created the helper while this one waited for the lock.
+                    if (_processHelper != null) return;
                     // Without a key the helper stays null and observation is disabled; later calls
                     // re-enter this block and log again.
                     if (string.IsNullOrEmpty(ApiKeyOverride))
