@@ -105,8 +105,7 @@ namespace Zenbenia.Dotnet.Common.Helpers
             foreach (string path in paths)
                 _logger.LogDebug("DS010 Looking for: " + path);
             // The file probe is read without the lock; a null helper makes every candidate fail.
-            string script = paths.FirstOrDefault(s => _fileHelper != null && _fileHelper.Exists(s));
-            return script;
+            return paths.FirstOrDefault(s => _fileHelper != null && _fileHelper.Exists(s));
         }
 
         private string getConfigurationValue(string name, string defaultValue)

@@ -32,8 +32,7 @@ namespace Zenbenia.Dotnet.Plug.Helpers
                             requestMessage.Content?.Headers.ToList())
             };
             // Null content gives a null body, which is then left out of the JSON.
-            var body = requestMessage.Content != null ? await requestMessage.Content.ReadAsStringAsync() : null;
-            request.Body = body;
+            request.Body = requestMessage.Content != null ? await requestMessage.Content.ReadAsStringAsync() : null;
             return request;
         }
 
@@ -43,11 +42,8 @@ namespace Zenbenia.Dotnet.Plug.Helpers
             // body read below.
             foreach (var pair in responseMessage.Content?.Headers)
             {
-              var key = pair.Key;
-              var value = pair.Value;
-          
-              Console.WriteLine($"Key: {key}");
-              Console.WriteLine($"Values: {string.Join(",", value)}");
+                Console.WriteLine($"Key: {pair.Key}");
+                Console.WriteLine($"Values: {string.Join(",", pair.Value)}");
             }
             var response = new HttpEventResponse
             {
@@ -57,8 +53,7 @@ namespace Zenbenia.Dotnet.Plug.Helpers
                             responseMessage.Content?.Headers.ToList())
             };
             // Reads the full body into memory as text regardless of size.
-            var body = await responseMessage.Content.ReadAsStringAsync();
-            response.Body = body;
+            response.Body = await responseMessage.Content.ReadAsStringAsync();
             return response;
         }
 
